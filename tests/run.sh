@@ -35,6 +35,30 @@ case_3_feature_switches_default_language()
     [ "$(ini DiskFeedBack DiskFeedback)" = 0 ] && [ "$(ini Questionnaire Questionnaire)" = 1 ]
 }
 
+# feedback mail: the description and DiskInfo.zip reach feedback@service.example from the SMTP user
+case_4_feedback_mail()
+{
+    head -c 5000 /dev/urandom > app/DiskInfo.zip
+    DFB_DIR=$PWD/app DFB_MAIL_DIR=$PWD/mail DFB_INFO_USER=helper@service.example \
+        bash "$root/stubs/run.sh" -G 1 -E user@example.com -C "Disk not found" && [ "$(ls mail | wc -l)" = 1 ] &&
+    /usr/bin/python3 - mail/* app/DiskInfo.zip <<'END'
+import email, email.policy, sys
+mail = email.message_from_binary_file(open(sys.argv[1], 'rb'), policy=email.policy.default)
+text = mail.get_body(('plain',)).get_content()
+attachments = [(part.get_filename(), part.get_content()) for part in mail.iter_attachments()]
+assert mail['Return-Path'] == '<helper@service.example>' and mail['Delivered-To'] == 'feedback@service.example', mail
+assert mail['Subject'] == 'Recoverit_Win' and 'Email:user@example.com' in text and 'Description:Disk not found' in text, text
+assert attachments == [('DiskInfo.zip', open(sys.argv[2], 'rb').read())], attachments
+END
+}
+
+# feedback mail when the SMTP server refuses the login that smtpinfo gives: no mail
+case_5_feedback_mail_refused_login()
+{
+    DFB_DIR=$PWD/app DFB_MAIL_DIR=$PWD/mail DFB_SMTP_PASSWORD=not-the-one-handed-out \
+        bash "$root/stubs/run.sh" -G 1 -E user@example.com -C "Disk not found" && [ ! -e mail ]
+}
+
 passed=0
 failed=0
 for name in $(declare -F | awk '$3 ~ /^case_/ { print $3 }'); do
