@@ -66,10 +66,10 @@ static void find(const char *data, const char *section, const char *key,
     for (const char *start = data; *start != '\0'; start = *next)
     {
         const char *newline = strchr(start, '\n');
-        size_t size = newline != NULL ? (size_t)(newline + 1 - start) : strlen(start);
+        *next = newline != NULL ? newline + 1 : start + strlen(start);
+        size_t size = *next - start;
         const char *text = trim(start, &size);
         const char *equals = memchr(text, '=', size);
-        *next = newline != NULL ? newline + 1 : start + strlen(start);
         if (size > 0 && text[0] == '[')
         {
             if (inSection)
@@ -102,19 +102,18 @@ static void find(const char *data, const char *section, const char *key,
 int GetPrivateProfileString(const char *section, const char *key, const char *defaultValue,
                             char *buffer, int size, const char *path)
 {
-    char *data = load(path);
     const char *line, *next, *value, *end;
     size_t length;
+    if (size <= 0)
+    {
+        return 0;
+    }
+    char *data = load(path);
     find(data, section, key, &line, &next, &value, &length, &end);
     if (value == NULL)
     {
         value = defaultValue != NULL ? defaultValue : "";
         length = strlen(value);
-    }
-    if (size <= 0)
-    {
-        free(data);
-        return 0;
     }
     if (length > (size_t)size - 1)
     {
