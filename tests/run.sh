@@ -63,7 +63,7 @@ passed=0
 failed=0
 for name in $(declare -F | awk '$3 ~ /^case_/ { print $3 }'); do
     rm -rf "$scratch"/*
-    cp -r "$out" "$scratch/app"
+    cp -a "$out" "$scratch/app"
     if (cd "$scratch" && $name) > "$scratch.log" 2>&1; then
         echo "passed: $name"
         passed=$((passed + 1))
