@@ -64,6 +64,9 @@ namespace diskfeedback
         private static string key = "<xor-key>";
 
         private string urlPath = "http://support.example/interface.php?m=smtpinfo";
+        /// <summary>
+        /// 发送完毕，sender 为发送结果 (bool)
+        /// </summary>
         public event SendEmailHandler SendEmailComplete
         {
             add
@@ -171,7 +174,7 @@ namespace diskfeedback
 
             if (this.sendEmailComplete != null)
             {
-                this.sendEmailComplete(null, null);
+                this.sendEmailComplete(bResult, null);
             }
             //发送完毕
            
