@@ -1,13 +1,13 @@
 #!/usr/bin/python3
 """Stand-in for the servers DiskFeedBack talks to: the product's redirect server (redirect.example), its
-guide page (https://product.example/guide.html), the support server (support.example) and the SMTP server.
+guide page (https://product.example/guide.html), the support server (https://support.example) and the SMTP server.
 
 It is an HTTP proxy on 127.0.0.1, which the program reaches through http_proxy, so that the program's
 URLs stay as they are. Settings (environment):
   DFB_PROXY_PORT  the proxy's port (8118)
   DFB_ON          switched-on <PID>:<m> pairs, separated by spaces or commas ("4134:c8 4134:c11")
-  DFB_CERT        where the certificate for product.example is made at start (product.example.pem);
-                  its key goes beside it, with .key added
+  DFB_CERT        where the certificate for product.example and support.example is made at start
+                  (product.example.pem); its key goes beside it, with .key added
   DFB_INFO_HOST, DFB_INFO_PORT, DFB_INFO_USER, DFB_INFO_PASSWORD
                   the SMTP settings that support.example hands out, encoded as FeedBackToCBS.AutoCode
                   decodes them (127.0.0.1, 25, sender@service.example, secret)
@@ -48,7 +48,7 @@ def encode(value):
 
 class Proxy(http.server.BaseHTTPRequestHandler):
     def do_CONNECT(self):
-        if self.path != 'product.example:443':
+        if self.path not in ('product.example:443', 'support.example:443'):
             return self.reply(404, 'no such host')
         self.send_response(200)
         self.end_headers()
@@ -58,16 +58,17 @@ class Proxy(http.server.BaseHTTPRequestHandler):
     def do_GET(self):
         url = urllib.parse.urlsplit(self.path)
         query = urllib.parse.parse_qs(url.query)
-        if isinstance(self.connection, ssl.SSLSocket):
-            if url.path == '/guide.html':
-                return self.reply(200, '<html><body>Guide</body></html>', 'text/html')
-        elif url.netloc == 'redirect.example' and url.path == '/go.php':
+        tls = isinstance(self.connection, ssl.SSLSocket)
+        host = self.headers.get('Host', '') if tls else url.netloc
+        if tls and host == 'product.example' and url.path == '/guide.html':
+            return self.reply(200, '<html><body>Guide</body></html>', 'text/html')
+        elif not tls and host == 'redirect.example' and url.path == '/go.php':
             pair = '%s:%s' % (query.get('pid', [''])[0], query.get('m', [''])[0])
             self.send_response(302)
             self.send_header('Location', GUIDE if pair in SWITCHED_ON else 'https://product.example/')
             self.send_header('Content-Length', '0')
             return self.end_headers()
-        elif url.netloc == 'support.example' and url.path == '/interface.php' and query.get('m') == ['smtpinfo']:
+        elif tls and host == 'support.example' and url.path == '/interface.php' and query.get('m') == ['smtpinfo']:
             fields = ''.join('<%s>%s</%s>' % (name, encode(value), name) for name, value in SMTP_INFO.items())
             return self.reply(200, '<?xml version="1.0" encoding="utf-8"?><smtp>%s</smtp>' % fields, 'text/xml')
         self.reply(404, 'not found')
@@ -98,7 +99,7 @@ def login(server, session, envelope, mechanism, auth_data):
 
 cert = SETTINGS.get('DFB_CERT', 'product.example.pem')
 subprocess.run(['openssl', 'req', '-x509', '-newkey', 'rsa:2048', '-nodes', '-days', '2', '-subj', '/CN=product.example',
-                '-addext', 'subjectAltName=DNS:product.example', '-keyout', cert + '.key', '-out', cert],
+                '-addext', 'subjectAltName=DNS:product.example,DNS:support.example', '-keyout', cert + '.key', '-out', cert],
                check=True, stderr=subprocess.DEVNULL)
 warnings.simplefilter('ignore')  # aiosmtpd's warnings on AUTH without TLS, which the program doesn't use
 logging.getLogger('mail.log').setLevel(logging.ERROR)

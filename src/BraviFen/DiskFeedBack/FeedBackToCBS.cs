@@ -63,7 +63,7 @@ namespace diskfeedback
 
         private static string key = "<xor-key>";
 
-        private string urlPath = "http://support.example/interface.php?m=smtpinfo";
+        private string urlPath = "https://support.example/interface.php?m=smtpinfo";
         /// <summary>
         /// 发送完毕，sender 为发送结果 (bool)
         /// </summary>
