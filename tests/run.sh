@@ -59,6 +59,13 @@ case_5_feedback_mail_refused_login()
         bash "$root/stubs/run.sh" -G 1 -E user@example.com -C "Disk not found" && [ ! -e mail ]
 }
 
+# start: an option with no value after it, here last, is a flag set to true
+case_6_last_option_is_flag()
+{
+    DFB_DIR=$PWD/app DFB_MAIL_DIR=$PWD/mail bash "$root/stubs/run.sh" -G 1 -E user@example.com -C &&
+    grep -q '^Description:true' mail/*
+}
+
 passed=0
 failed=0
 for name in $(declare -F | awk '$3 ~ /^case_/ { print $3 }'); do

@@ -28,7 +28,7 @@ namespace diskfeedback
                 if (IsArg(token))
                 {
                     string arg = token.TrimStart(new char[] { '-' });
-                    string value = null;
+                    string value = "true";
                     string valueToken = NextToken(args, ref index);
                     if (valueToken != null)
                     {
