@@ -245,7 +245,6 @@ namespace diskfeedback
 
         public void CheckUrl(string url)
         {
-            Uri uri = new Uri(url);
             this.webClient.Encoding = Encoding.GetEncoding("UTF-8");
             string result = this.webClient.DownloadString(url);
             if (!string.IsNullOrEmpty(result))
