@@ -94,10 +94,10 @@ namespace diskfeedback
                 return strPID;
             }
 
-            string strlanguage = GetLanguage(strLanguage);
+            string strLanguageCode = GetLanguage(strLanguage);
             foreach (XmlNode node in customNodeList.ChildNodes)
             {
-                if (node.Attributes["name"].InnerText != strlanguage)
+                if (node.Attributes["name"].InnerText != strLanguageCode)
                 {
                     continue;
                 }
